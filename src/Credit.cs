@@ -6,6 +6,9 @@ using Random = System.Random;
 
 namespace CyvaRen;
 
+// What a stat package counts: a player stat, an item picked up, or a pickable picked.
+internal enum StatKind { Player, ItemPickup, Pickable }
+
 // Who earns player statistics for work done by stations: the player who
 // linked the output, else the nearest player in range, else a random one.
 internal static class Credit

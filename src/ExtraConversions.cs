@@ -54,7 +54,7 @@ namespace CyvaRen
             var list = accepts.ToList();
             // Other stations, and players with the permission, get the full list unchanged. The
             // result is always a new list, so the caller's sequence is never modified.
-            if (info.Prefab != KilnPrefab || Net.PeerHas(owner, Perm.ExtraConversions)) return list;
+            if (info.Prefab != KilnPrefab || Net.PeerHas(owner, Net.ExtraWoodFeature)) return list;
             list.RemoveAll(n => KilnExtraWood.Contains(n));
             return list;
         }

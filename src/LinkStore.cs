@@ -8,6 +8,11 @@ using System.Text;
 namespace CyvaRen
 {
     /// <summary>
+    /// What a chest is to a station. Lists are indexed by it and the link file stores it as a number.
+    /// </summary>
+    internal enum LinkRole { Input = 0, Fuel = 1, Output = 2 }
+
+    /// <summary>
     /// The chests linked to one station, one list per role.
     /// </summary>
     internal sealed class StationLinks

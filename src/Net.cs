@@ -6,6 +6,11 @@ using UnityEngine;
 namespace CyvaRen
 {
     /// <summary>
+    /// What a client asks the server for; sent as an int in the request.
+    /// </summary>
+    internal enum LinkOp { Link, Unlink, UnlinkAll, Info, NearInfo, ChestInfo, ChestUnlinkAll }
+
+    /// <summary>
     /// Client/server synchronization. Linking and unlinking are requests to the server, which answers with the
     /// link sets of the objects involved. It also sends plain or symbolic messages, near-station link sets,
     /// cooking skill and achievement stats. Peers of another protocol get a plain message instead (srv.version).

@@ -10,7 +10,7 @@ namespace CyvaRen
     public class Plugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Also used as the Harmony ID. UnpatchSelf in OnDestroy removes only the patches made
+        /// Also used as the Harmony ID. UnpatchAll(Guid) in OnDestroy removes only the patches made
         /// under it.
         /// </summary>
         public const string Guid = "com.mirebex.production";
@@ -151,7 +151,7 @@ namespace CyvaRen
         {
             // Also called from the ZNet.Shutdown prefix.
             ServerEngine.Shutdown();
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
         }
     }
 

@@ -5,6 +5,8 @@ using UnityEngine;
 
 namespace CyvaRen
 {
+    internal enum StationKind { Smelter, Fireplace, Cooking, Fermenter, Beehive, Sap, Shield, Turret, Wisp }
+
     internal sealed class StationInfo
     {
         public StationKind Kind;
@@ -450,14 +452,14 @@ namespace CyvaRen
             // Each call searches the whole parent chain. The first type in this order wins, not
             // the component nearest the hover target.
             Component piece = (Component)hover.GetComponentInParent<Smelter>()
-                ?? hover.GetComponentInParent<CookingStation>()
-                ?? hover.GetComponentInParent<Fermenter>()
-                ?? hover.GetComponentInParent<Beehive>()
-                ?? hover.GetComponentInParent<SapCollector>()
-                ?? hover.GetComponentInParent<ShieldGenerator>()
-                ?? hover.GetComponentInParent<Turret>()
-                ?? hover.GetComponentInParent<WispSpawner>()
-                ?? hover.GetComponentInParent<Fireplace>();
+                ?? (Component)hover.GetComponentInParent<CookingStation>()
+                ?? (Component)hover.GetComponentInParent<Fermenter>()
+                ?? (Component)hover.GetComponentInParent<Beehive>()
+                ?? (Component)hover.GetComponentInParent<SapCollector>()
+                ?? (Component)hover.GetComponentInParent<ShieldGenerator>()
+                ?? (Component)hover.GetComponentInParent<Turret>()
+                ?? (Component)hover.GetComponentInParent<WispSpawner>()
+                ?? (Component)hover.GetComponentInParent<Fireplace>();
             if (piece == null) return null;
 
             ZNetView view = piece.GetComponentInParent<ZNetView>();
