@@ -452,13 +452,13 @@ namespace CyvaRen
             // Each call searches the whole parent chain. The first type in this order wins, not
             // the component nearest the hover target.
             Component piece = (Component)hover.GetComponentInParent<Smelter>()
-                ?? (Component)hover.GetComponentInParent<CookingStation>()
-                ?? (Component)hover.GetComponentInParent<Fermenter>()
-                ?? (Component)hover.GetComponentInParent<Beehive>()
-                ?? (Component)hover.GetComponentInParent<SapCollector>()
-                ?? (Component)hover.GetComponentInParent<ShieldGenerator>()
-                ?? (Component)hover.GetComponentInParent<Turret>()
-                ?? (Component)hover.GetComponentInParent<WispSpawner>()
+                ?? hover.GetComponentInParent<CookingStation>()
+                ?? hover.GetComponentInParent<Fermenter>()
+                ?? hover.GetComponentInParent<Beehive>()
+                ?? hover.GetComponentInParent<SapCollector>()
+                ?? hover.GetComponentInParent<ShieldGenerator>()
+                ?? hover.GetComponentInParent<Turret>()
+                ?? hover.GetComponentInParent<WispSpawner>()
                 ?? (Component)hover.GetComponentInParent<Fireplace>();
             if (piece == null) return null;
 
