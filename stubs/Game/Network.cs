@@ -180,21 +180,15 @@ public class ZPackage
     public ZPackage(byte[] data) : this() { _writer.Write(data); _stream.Position = 0; }
 
     public void Write(int v) => _writer.Write(v);
-    public void Write(long v) => _writer.Write(v);
     public void Write(float v) => _writer.Write(v);
     public void Write(bool v) => _writer.Write(v);
     public void Write(string v) => _writer.Write(v);
     public void Write(ZDOID id) { _writer.Write(id.UserID); _writer.Write(id.ID); }
-    public void Write(Vector3 v) { _writer.Write(v.x); _writer.Write(v.y); _writer.Write(v.z); }
-    public void Write(byte[] data) { _writer.Write(data.Length); _writer.Write(data); }
     public int ReadInt() => _reader.ReadInt32();
-    public long ReadLong() => _reader.ReadInt64();
     public float ReadSingle() => _reader.ReadSingle();
     public bool ReadBool() => _reader.ReadBoolean();
     public string ReadString() => _reader.ReadString();
     public ZDOID ReadZDOID() => new ZDOID(_reader.ReadInt64(), _reader.ReadUInt32());
-    public Vector3 ReadVector3() => new Vector3(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
-    public byte[] ReadByteArray() => _reader.ReadBytes(_reader.ReadInt32());
     public int GetPos() => (int)_stream.Position;
     public int Size() => (int)_stream.Length;
     public byte[] GetArray() => _stream.ToArray();

@@ -28,10 +28,9 @@ namespace UnityEngine
         public int width, height;
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; }
-        private Color32[] _pixels;
+        public Color32[] pixels;
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; }
-        public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
-        public Color32[] GetPixels32() => _pixels;
+        public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
