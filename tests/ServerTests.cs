@@ -11,15 +11,9 @@ public class ServerTests
     private static string Contents(ZNetView chest) => GameContent.Contents(Z(chest));
     private static Vector3 KilnOutput(ZNetView kiln) => kiln.transform.position + new Vector3(0f, 0.5f, 1.5f);
 
-    /// <summary>A remote peer's package of ints and ids, handed in as the network would.</summary>
-    private static void FromPeer(long uid, string method, params object[] values)
-    {
-        var package = new ZPackage();
-        foreach (var value in values)
-            if (value is ZDOID id) package.Write(id);
-            else package.Write((int)value);
-        ZRoutedRpc.instance.HandleRoutedRPC(uid, method, package);
-    }
+    /// <summary>A remote peer's package, handed in as the network would.</summary>
+    private static void FromPeer(long uid, string method, params object[] values) =>
+        ZRoutedRpc.instance.HandleRoutedRPC(uid, method, RemoteTests.Pkg(values));
 
     [Fact]
     public void Fuel_FromFuelChestOrElseInputChest_ChestLosesWhatWasSentAndRevisionBumped()
