@@ -93,7 +93,6 @@ public class ZDO
 
     public int GetPrefab() => _prefab;
     public Vector3 GetPosition() => _position;
-    public void SetPosition(Vector3 position) => _position = position;
     public Quaternion GetRotation() => _rotation;
     public void SetRotation(Quaternion rotation) => _rotation = rotation;
     public long GetOwner() => _owner;
