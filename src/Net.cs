@@ -42,13 +42,13 @@ namespace CyvaRen
         // Stat: int StatKind, string name, int amount, bool cheated. Applied by the receiver as achievement credit.
         internal const int Protocol = 4;
         internal const int TextFeature = 1; // hello feature bit: the peer understands TextRpc (localized hints and messages)
-        internal const int ExtraWoodFeature = 1;
+        internal const int ExtraWoodFeature = 4; // hello feature bit: the peer has the charcoal kiln's extra woods
         internal const int StatsFeature = 2; // hello feature bit: the peer keeps its own stats and counts Credit stats
         /// <summary>
         /// Sent in every hello. The server stores a hello of a different Protocol as 0, so changing
         /// Protocol takes every feature away from clients still on the old number.
         /// </summary>
-        internal const int ClientFeatures = TextFeature | StatsFeature;
+        internal const int ClientFeatures = TextFeature | StatsFeature | ExtraWoodFeature;
 
         /// <summary>
         /// Filled only by OnHello on the server and keyed by sender session ID; read through

@@ -324,6 +324,13 @@ public class ServerTests
         Assert.Equal(3, Calls("RPC_AddOre", foreign));
         Assert.All(World.Sent("RPC_AddOre", Z(foreign)), c => { Assert.Equal(88L, c.Target); Assert.Equal("Wood", c.Args[0]); });
         Assert.Equal("Frostwood x3", Contents(foreignChest));
+        // A hello with the text bit alone grants no extra wood; the plugin's own hello does.
+        FromPeer(88, Net.HelloRpc, Net.Protocol, Net.TextFeature);
+        world.Run(40f); // past the wait for the wood already sent
+        Assert.Equal("Frostwood x3", Contents(foreignChest));
+        FromPeer(88, Net.HelloRpc, Net.Protocol, Net.ClientFeatures);
+        world.Run(11f);
+        Assert.Equal("(empty)", Contents(foreignChest));
 
         world.Stop();
         world.Start();
