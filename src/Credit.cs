@@ -54,9 +54,9 @@ internal static class Credit
             return ZNet.instance.IsDedicated() || Player.m_localPlayer == null
                 ? 0
                 : Player.m_localPlayer.GetPlayerID();
-        var wop = ZNet.instance.GetPeer(peer);
-        if (wop is null || wop.m_characterID == ZDOID.None) return 0;
-        var zdo = ZDOMan.instance.GetZDO(wop.m_characterID);
+        var netPeer = ZNet.instance.GetPeer(peer);
+        if (netPeer is null || netPeer.m_characterID == ZDOID.None) return 0;
+        var zdo = ZDOMan.instance.GetZDO(netPeer.m_characterID);
         return zdo?.GetLong(ZDOVars.s_playerID, 0) ?? 0;
     }
 
@@ -66,7 +66,7 @@ internal static class Credit
     {
         var result = new List<(long Peer, long PlayerId, Vector3 Pos)>();
         foreach (var peer in ZNet.instance.GetPeers())
-            if (peer.IsReady() && peer.m_characterID != ZDOID.None && Net.PeerHas(peer.m_uid, 2))
+            if (peer.IsReady() && peer.m_characterID != ZDOID.None && Net.PeerHas(peer.m_uid, Net.StatsFeature))
                 result.Add((peer.m_uid, PlayerIdOf(peer.m_uid), peer.GetRefPos()));
         if (!ZNet.instance.IsDedicated() && Player.m_localPlayer != null)
             result.Add((Self, Player.m_localPlayer.GetPlayerID(), Player.m_localPlayer.transform.position));
