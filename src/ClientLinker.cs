@@ -193,10 +193,7 @@ internal static class ClientLinker
         // Stay suppressed until the captured click is released, even if the hover target is lost.
         if (_captured) return true;
         if (!GesturesAllowed) return false;
-        StationInfo info;
-        bool fuelControl;
-        Container container;
-        return HoverTarget(out info, out fuelControl, out container) != null;
+        return HoverTarget(out _, out _, out _) != null;
     }
 
     internal static void Show(string text)

@@ -273,9 +273,8 @@ namespace CyvaRen
                     _material.hideFlags = HideFlags.DontUnloadUnusedAsset;
                     // This is a separate copy so that its texture can run at half speed,
                     // independently of the main material.
-                    var slowMaterial = new Material(_material);
-                    slowMaterial.hideFlags = HideFlags.DontUnloadUnusedAsset;
-                    _slowMaterial = slowMaterial;
+                    _slowMaterial = new Material(_material);
+                    _slowMaterial.hideFlags = HideFlags.DontUnloadUnusedAsset;
                 }
             }
             while (Lines.Count <= index)
@@ -347,7 +346,7 @@ namespace CyvaRen
                     // The stroke is centred at u = 0.55 with a half-width of 0.13 and a soft edge
                     // of 1.5 texels. At |u - 0.55| ≤ 0.13 this gives 1, and it reaches 0 at about
                     // 0.177.
-                    var inStroke = 1f - Mathf.Clamp01((Mathf.Abs(u - 0.55f) - 0.13f) / (1.5f / 32f));
+                    var inStroke = 1f - Mathf.Clamp01((Mathf.Abs(u - 0.55f) - 0.13f) / (1.5f / TexW));
                     var taper = 1f - Mathf.Clamp01((across - 0.85f) / 0.15f); // к краям бледнеет
                     var shade = Mathf.Max(0.3f, inStroke) * taper; // тёмная подкладка — линия не сливается с тёмным
                     px[y * TexW + x] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(shade * 255f));

@@ -451,7 +451,7 @@ namespace CyvaRen
 
             // Each call searches the whole parent chain. The first type in this order wins, not
             // the component nearest the hover target.
-            Component piece = (Component)hover.GetComponentInParent<Smelter>()
+            Component piece = hover.GetComponentInParent<Smelter>()
                 ?? hover.GetComponentInParent<CookingStation>()
                 ?? hover.GetComponentInParent<Fermenter>()
                 ?? hover.GetComponentInParent<Beehive>()
