@@ -79,13 +79,13 @@ namespace CyvaRen
 
         static void DrawHovered(ref int used)
         {
-            var chest = ClientLinker.HoverTarget(out var info, out _, out _);
-            if (chest == null) return;
-            var strand = Collect(chest.GetZDO().m_uid, info);
-            if (strand == null) return;
-            var my = Anchor(chest.gameObject);
+            var hovered = ClientLinker.HoverTarget(out var info, out _, out _);
+            if (hovered == null) return;
+            var strands = Collect(hovered.GetZDO().m_uid, info);
+            if (strands == null) return;
+            var my = Anchor(hovered.gameObject);
             var isStation = info != null;
-            foreach (var kv in strand)
+            foreach (var kv in strands)
             {
                 if (!Endpoint(kv.Key, out var theirs, out var go)) continue;
                 DrawStrands(ref used, my, theirs, isStation, kv.Value);
@@ -95,10 +95,10 @@ namespace CyvaRen
 
         static void DrawAll(ref int used)
         {
-            foreach (var (chest, lists) in ClientLinker.NearLinks)
+            foreach (var (station, lists) in ClientLinker.NearLinks)
             {
-                if (!Endpoint(chest, out var from, out var chestGo)) continue;
-                var zdo = ZDOMan.instance.GetZDO(chest);
+                if (!Endpoint(station, out var from, out var stationGo)) continue;
+                var zdo = ZDOMan.instance.GetZDO(station);
                 var info = Stations.Get(zdo.GetPrefab());
                 var perChest = new Dictionary<ZDOID, List<Strand>>();
                 void Add(ZDOID other, LinkRole role, bool isImplicit)
@@ -113,7 +113,7 @@ namespace CyvaRen
                     foreach (var other in lists[role]) Add(other, (LinkRole)role, false);
                 // станция с топливом без явной fuel-связи: входные связи показываются и как неявное топливо
                 if (info != null && info.HasFuel && lists[(int)LinkRole.Fuel].Count == 0)
-                    foreach (var fire in lists[(int)LinkRole.Input]) Add(fire, LinkRole.Fuel, true);
+                    foreach (var chest in lists[(int)LinkRole.Input]) Add(chest, LinkRole.Fuel, true);
 
                 foreach (var kv in perChest)
                 {
@@ -121,7 +121,7 @@ namespace CyvaRen
                     kv.Value.Sort(Order);
                     DrawStrands(ref used, from, otherPos, true, kv.Value);
                     AddGlow(otherGo, kv.Value);
-                    AddGlow(chestGo, kv.Value);
+                    AddGlow(stationGo, kv.Value);
                 }
             }
         }
@@ -230,7 +230,7 @@ namespace CyvaRen
         static Vector3 Anchor(GameObject go)
         {
             // A moving object's line end can lag by up to one second.
-            if (AnchorCache.TryGetValue(go, out var a) && Time.time - a.time < 1f) return a.pos;
+            if (AnchorCache.TryGetValue(go, out var cached) && Time.time - cached.time < 1f) return cached.pos;
             var pos = ComputeAnchor(go);
             AnchorCache[go] = (pos, Time.time);
             return pos;
@@ -379,10 +379,10 @@ namespace CyvaRen
                 // time 1.0, the cycle is 1.5, so current = 1 and t = 0.5.
                 var current = Mathf.FloorToInt(cycle) % strands.Count;
                 var t = Mathf.SmoothStep(0f, 1f, cycle - Mathf.Floor(cycle));
-                var a = RoleColor(strands[current].Role) * (strands[current].Implicit ? 0.6f : 1f);
+                var from = RoleColor(strands[current].Role) * (strands[current].Implicit ? 0.6f : 1f);
                 var to = RoleColor(strands[(current + 1) % strands.Count].Role) *
                     (strands[(current + 1) % strands.Count].Implicit ? 0.6f : 1f);
-                color = Color.Lerp(a, to, t);
+                color = Color.Lerp(from, to, t);
             }
             // The brightness pulses between 0.2 and 0.5, with a period of about 1.57 s.
             glow = 0.35f + 0.15f * Mathf.Sin(Time.time * 4f);

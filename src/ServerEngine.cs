@@ -495,9 +495,9 @@ internal static class ServerEngine
         ClaimAwaitedChests(links.Station, now);
         if (!chests.Any(c => c.Usable))
             return;
-        foreach (var dropId in FindDrops(station, info, zoneCache))
+        foreach (var drop in FindDrops(station, info, zoneCache))
         {
-            var item = LoadDropItem(dropId);
+            var item = LoadDropItem(drop);
             if (item == null)
                 continue;
             var dest = PickOutputChest(chests, item);
@@ -511,10 +511,10 @@ internal static class ServerEngine
             dest.Inv!.AddItem(item);
             if (!ChestClaims.ContainsKey(dest.Zdo.m_uid))
                 ClaimChest(dest.Zdo, now);
-            var prev = dropId.GetOwner();
+            var prev = drop.GetOwner();
             if (prev != Self)
-                dropId.SetOwner(Self);
-            DropClaims[dropId.m_uid] = new Claim { Id = dropId.m_uid, PrevOwner = prev, At = now, Station = links.Station, Chest = dest.Zdo.m_uid };
+                drop.SetOwner(Self);
+            DropClaims[drop.m_uid] = new Claim { Id = drop.m_uid, PrevOwner = prev, At = now, Station = links.Station, Chest = dest.Zdo.m_uid };
         }
     }
 
@@ -897,7 +897,7 @@ internal static class ServerEngine
     private static bool Online(long peer) => peer == Self || ZNet.instance.GetPeer(peer) != null;
 
     private static bool Ready(Dictionary<ZDOID, float> map, ZDOID id, float now)
-        => !map.TryGetValue(id, out var a) || now >= a;
+        => !map.TryGetValue(id, out var readyAt) || now >= readyAt;
 
     private static Inventory? ReadInventory(ZDO chest)
     {
