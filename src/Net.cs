@@ -24,7 +24,7 @@ namespace CyvaRen
         internal const string RequestRpc = "CyvaRen_Request";
         internal const string MessageRpc = "CyvaRen_Message";
         internal const string TextRpc = "CyvaRen_Text";
-        internal const string CountsRpc = "CyvaRen_Links";
+        internal const string LinksRpc = "CyvaRen_Links";
         internal const string NearRpc = "CyvaRen_Near";
         internal const string SkillRpc = "CyvaRen_Skill";
         internal const string HelloRpc = "CyvaRen_Hello";
@@ -76,7 +76,7 @@ namespace CyvaRen
             rpc.Register<ZPackage>(RequestRpc, OnRequest);
             rpc.Register<string>(MessageRpc, OnMessage);
             rpc.Register<ZPackage>(TextRpc, OnText);
-            rpc.Register<ZPackage>(CountsRpc, OnCounts);
+            rpc.Register<ZPackage>(LinksRpc, OnLinks);
             rpc.Register<ZPackage>(NearRpc, OnNear);
             rpc.Register<ZPackage>(SkillRpc, OnSkill);
             rpc.Register<ZPackage>(HelloRpc, OnHello);
@@ -123,7 +123,7 @@ namespace CyvaRen
         }
 
         /// <summary>
-        /// lists should hold exactly 3 lists of at most 1000 IDs each. OnCounts reads exactly three
+        /// lists should hold exactly 3 lists of at most 1000 IDs each. OnLinks reads exactly three
         /// counts and drops the whole package when one is outside 0..1000.
         /// </summary>
         internal static void SendLinks(long peer, bool chest, ZDOID id, List<ZDOID>[] lists)
@@ -142,7 +142,7 @@ namespace CyvaRen
                 package.Write(list.Count);
                 foreach (ZDOID other in list) { package.Write(other); }
             }
-            ZRoutedRpc.instance.InvokeRoutedRPC(peer, CountsRpc, package);
+            ZRoutedRpc.instance.InvokeRoutedRPC(peer, LinksRpc, package);
         }
 
         /// <summary>
@@ -362,7 +362,7 @@ namespace CyvaRen
             return sender == server;
         }
 
-        static void OnCounts(long sender, ZPackage pkg)
+        static void OnLinks(long sender, ZPackage pkg)
         {
             if (!FromServer(sender)) { return; }
             try

@@ -60,7 +60,7 @@ public class RemoteTests
                 Pkg(Net.Protocol, (int)LinkOp.Link, smelter.m_uid, chest.m_uid, (int)LinkRole.Input, Net.TextFeature));
             ZRoutedRpc.instance.HandleRoutedRPC(ClientUid, Net.RequestRpc, request.Args);
             var replies = ZRoutedRpc.instance.m_sent.Where(c => c.Target == ClientUid).ToList();
-            Assert.Equal(new[] { Net.TextRpc, Net.CountsRpc, Net.NearRpc }, replies.Select(c => c.Method));
+            Assert.Equal(new[] { Net.TextRpc, Net.LinksRpc, Net.NearRpc }, replies.Select(c => c.Method));
             ZNet.instance.m_peers.Remove(peer);
             Assert.False(Net.PeerHas(ClientUid, Net.StatsFeature));
 
@@ -99,7 +99,7 @@ public class RemoteTests
             {
                 (Net.MessageRpc, "as sent"),
                 (Net.TextRpc, Pkg("srv.unlinked_all", 1, "2")),
-                (Net.CountsRpc, Pkg(false, station, 1, station, 0, 0)),
+                (Net.LinksRpc, Pkg(false, station, 1, station, 0, 0)),
                 (Net.NearRpc, Pkg(1, other, 0, 0, 1, station)),
                 (Net.SkillRpc, Pkg((int)Skills.SkillType.Cooking, 0.4f, "CookedMeat")),
                 (Net.StatRpc, Pkg((int)StatKind.ItemPickup, "$item_copper", 3, false)),
@@ -117,7 +117,7 @@ public class RemoteTests
             foreach (var (method, arg) in packages) Hand(Stranger, method, arg);
             NothingApplied();
             Hand(ServerUid, Net.TextRpc, Pkg(new object[] { "srv.unlinked_all", 17 }.Concat(Enumerable.Repeat<object>("2", 17)).ToArray()));
-            Hand(ServerUid, Net.CountsRpc, Pkg(new object[] { false, station, 1001 }.Concat(Enumerable.Repeat<object>(station, 1001)).Concat(new object[] { 0, 0 }).ToArray()));
+            Hand(ServerUid, Net.LinksRpc, Pkg(new object[] { false, station, 1001 }.Concat(Enumerable.Repeat<object>(station, 1001)).Concat(new object[] { 0, 0 }).ToArray()));
             Hand(ServerUid, Net.NearRpc, Pkg(new object[] { 5001 }.Concat(Enumerable.Repeat(new object[] { station, 0, 0, 0 }, 5001).SelectMany(s => s)).ToArray()));
             NothingApplied();
 
